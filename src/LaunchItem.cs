@@ -1,0 +1,7 @@
+namespace OrbitLauncher;
+
+public enum ItemKind { App }
+
+public sealed class LaunchItem
+{
+}
