@@ -1054,7 +1054,7 @@ internal static class OneDrive
         /// Writes 1 MiB at a time and reports the running total. Example: a 10 MiB slice gives 10
         /// reports, and Upload's Report drops any that don't move forward.
         /// </summary>
-        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken stop)
+        private async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken stop)
         {
             const int step = 1 << 20;
             int done = 0;
