@@ -72,7 +72,7 @@ internal static class ListBackupsToOneDrive
                     try
                     {
                         // The name of the file just uploaded is passed as preserveName.
-                        await OneDrive.Prune(Store.IsAutomaticBackup, Store.BackupSortKey, keep, stop.Token, preserveName: Path.GetFileName(backup));
+                        await OneDrive.Prune(Store.IsAutomaticBackup, Store.BackupSortKey, keep, stop.Token, justMade: Path.GetFileName(backup));
                     }
                     catch (Exception)
                     {

@@ -5,6 +5,10 @@
  * rewrites the whole file, keeping entries for other machines and logins. One lock serialises
  * these calls within the process.
  */
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
 namespace OrbitLauncher;
 
 /// <summary>

@@ -319,9 +319,9 @@ internal static class OneDrive
         // Keeps one pending accept per listener. Index 0 is always IPv4 and index 1, when present,
         // is IPv6. Rejected connections loop back; the loop only ends with an answer or an
         // exception, such as the cancel from the linked token.
-        var accepts = new List<Task<TcpClient>> { v4.AcceptTcpClientAsync(stop).AsTask() };
+        var accepts = new List<Task<TcpClient>> { v4.AcceptTcpClientAsync().WaitAsync(stop) };
         if (v6 is not null)
-            accepts.Add(v6.AcceptTcpClientAsync(stop).AsTask());
+            accepts.Add(v6.AcceptTcpClientAsync().WaitAsync(stop));
 
         while (true)
         {
@@ -334,7 +334,7 @@ internal static class OneDrive
             using var client = await arrived;
             // Replaces only the accept that just finished, so the other listener's pending accept
             // stays in the list.
-            accepts[which] = (which == 0 ? v4 : v6)!.AcceptTcpClientAsync(stop).AsTask();
+            accepts[which] = (which == 0 ? v4 : v6)!.AcceptTcpClientAsync().WaitAsync(stop);
 
             var answer = await ReadAnswer(client, state, stop);
             if (answer is not null) return answer;
@@ -663,9 +663,9 @@ internal static class OneDrive
                 HttpStatusCode.Unauthorized => new OneDriveException(
                     "OneDrive asked to sign in again. Open Settings > OneDrive and sign in.", signedOut: true),
 
-                HttpStatusCode.InsufficientStorage => new OneDriveException("Your OneDrive is full."),
+                (HttpStatusCode)507 => new OneDriveException("Your OneDrive is full."),
 
-                HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable =>
+                (HttpStatusCode)429 or HttpStatusCode.ServiceUnavailable =>
                     new OneDriveException("OneDrive is busy right now. Try again in a few minutes."),
 
                 _ when message.Contains("quota", StringComparison.OrdinalIgnoreCase) =>
@@ -751,7 +751,7 @@ internal static class OneDrive
         {
             // FileShare.Read lets other readers open the file while it is being sent. Position is
             // set for every read by ReadPiece.
-            await using var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
+            using var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
             // A change to pieceSize takes effect one piece late, because the next piece is read
             // before the current one is sent. Example: the first 10 MiB goes fast, but the second
             // piece was already read at 10 MiB, so the 56.25 MiB size applies from the third piece
@@ -871,7 +871,7 @@ internal static class OneDrive
                 bool again = res.StatusCode switch
                 {
                     HttpStatusCode.Conflict or HttpStatusCode.RequestedRangeNotSatisfiable or
-                    HttpStatusCode.TooManyRequests or HttpStatusCode.InternalServerError or
+                    (HttpStatusCode)429 or HttpStatusCode.InternalServerError or
                     HttpStatusCode.BadGateway or HttpStatusCode.ServiceUnavailable or
                     HttpStatusCode.GatewayTimeout => true,
                     _ => false,
