@@ -15,3 +15,26 @@ public sealed class OrbitData
 public sealed class AppSettings
 {
 }
+
+/// <summary>What a click on the tray icon does, in the settings form's order.</summary>
+public enum TrayAction { Menu, ShowPanel, Nothing }
+
+public enum AfterRunAction { KeepOpen, HidePanel }
+
+public enum CloseAction { HideToTray, Exit }
+
+/// <summary>When automatic backups are made, in the settings form's order.</summary>
+public enum BackupSchedule { Manual, WhenThingsChange, Hourly, Daily, Weekly }
+
+/// <summary>The panel's saved position and size, with the DPI they were saved at (0 when unknown).</summary>
+public sealed class WindowBounds
+{
+    public int X { get; set; }
+    public int Y { get; set; }
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public int Dpi { get; set; }
+
+    public static WindowBounds From(Rectangle r) => new() { X = r.X, Y = r.Y, Width = r.Width, Height = r.Height };
+    public Rectangle ToRectangle() => new(X, Y, Width, Height);
+}
