@@ -14,6 +14,41 @@ public sealed class OrbitData
 
 public sealed class AppSettings
 {
+    public string Theme { get; set; } = OrbitLauncher.Theme.ChoiceNames[0];
+    public string Hotkey { get; set; } = "Ctrl+Alt+O";
+    public bool LargeIcons { get; set; }
+    public bool ShowPanelOnStartup { get; set; } = true;
+    public bool StayOnTop { get; set; }
+    public bool SingleClickRun { get; set; }
+    public AfterRunAction AfterRun { get; set; }
+    public CloseAction CloseButton { get; set; }
+    public TrayAction TrayClick { get; set; } = TrayAction.ShowPanel;
+    public TrayAction TrayDoubleClick { get; set; } = TrayAction.ShowPanel;
+    public bool LaunchSets { get; set; } = true;
+    public bool PerPcItems { get; set; }
+    /// <summary>The PCs the drive has been used on.</summary>
+    public List<KnownPc>? Pcs { get; set; }
+    /// <summary>Blank for the backups folder beside the exe.</summary>
+    public string BackupFolder { get; set; } = "";
+    public BackupSchedule BackupSchedule { get; set; } = BackupSchedule.WhenThingsChange;
+    public int MinutesBetweenBackups { get; set; } = 10;
+    /// <summary>0 keeps them all.</summary>
+    public int BackupsToKeep { get; set; } = 30;
+    public bool SendBackupsToOneDrive { get; set; }
+    public string OneDriveAuthority { get; set; } = "https://login.microsoftonline.com/common/oauth2/v2.0/";
+    public string OneDriveGraph { get; set; } = "https://graph.microsoft.com/v1.0";
+    public DriveBackupSettings? DriveBackup { get; set; }
+    public bool CheckForUpdates { get; set; } = true;
+    public string UpdateManifestUrl { get; set; } = TrayApp.WebsiteUrl + "/orbit/update.json";
+    public UpdateState? UpdateState { get; set; }
+    public WindowBounds? PanelBounds { get; set; }
+}
+
+/// <summary>A PC the drive has been used on, with the name the person gave it.</summary>
+public sealed class KnownPc
+{
+    public string Name { get; set; } = "";
+    public string? Label { get; set; }
 }
 
 /// <summary>What a click on the tray icon does, in the settings form's order.</summary>

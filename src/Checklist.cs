@@ -180,7 +180,7 @@ internal sealed class CheckList : Control
                 using var tick = new Pen(palette.OnAccent, Ui.S(2f)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
                 // The check mark's points are fractions of the box size, so the mark scales with
                 // the box.
-                graphics.DrawLines(tick, [
+                graphics.DrawLines(tick, (PointF[])[
                     new(check.X + box * 0.25f, check.Y + box * 0.52f),
                     new(check.X + box * 0.43f, check.Y + box * 0.7f),
                     new(check.X + box * 0.76f, check.Y + box * 0.32f),

@@ -391,7 +391,6 @@ internal static class DriveBackup
 				UseShellExecute = false,
 				CreateNoWindow = true,
 				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-				StandardInputEncoding = new UTF8Encoding(false),
 				StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
 			};
 			// -mx=5 is normal compression, -mmt uses every core, -bsp1 sends the
@@ -411,15 +410,17 @@ internal static class DriveBackup
 			using var proc = Process.Start(psi) ?? throw new IOException("7-Zip didn't start.");
 			try
 			{
+				// The password goes in as UTF-8, whatever the console's code page.
+				var input = new StreamWriter(proc.StandardInput.BaseStream, new UTF8Encoding(false));
 				if (!string.IsNullOrEmpty(password))
 				{
-					proc.StandardInput.WriteLine(password);   // -p's password prompt
-					proc.StandardInput.WriteLine(password);   // ...and its confirmation
+					input.WriteLine(password);   // -p's password prompt
+					input.WriteLine(password);   // ...and its confirmation
 				}
 				// Closing input tells 7-Zip there is nothing more to read. If it has already
 				// exited, the IOException is ignored, and the exit-code or missing-file check
 				// below reports the failure.
-				proc.StandardInput.Close();
+				input.Close();
 			}
 			catch (IOException) { }
 

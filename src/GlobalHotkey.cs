@@ -39,7 +39,7 @@ internal sealed class GlobalHotkey : NativeWindow, IDisposable
     public static bool TryParse(string spec, out uint modifiers, out Keys key)
     {
         modifiers = 0; key = 0;
-        foreach (var part in spec.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in spec.Split(['+'], StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()))
         {
             switch (part.ToLowerInvariant())
             {

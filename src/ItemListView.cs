@@ -129,7 +129,7 @@ internal sealed class ItemListView : Control
     /// The index comes from IndexOf on the row's owner list, so it is -1 if the item has since left
     /// that list.
     /// </summary>
-    public (List<LaunchItem> Owner, int Index)? SelectedLocation =>
+    public (List<LaunchItem> List, int Index)? SelectedLocation =>
         _selected >= 0 && _selected < _rows.Count
             ? (_rows[_selected].Owner, _rows[_selected].Owner.IndexOf(_rows[_selected].Item))
             : null;

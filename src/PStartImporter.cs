@@ -6,6 +6,8 @@
  * and attributes are matched ignoring case and namespace, several alternative child names are
  * tried in order, and paths go through Rebase.
  */
+using System.Globalization;
+using System.Text;
 using System.Xml.Linq;
 
 namespace OrbitLauncher;
@@ -103,7 +105,7 @@ public static class PStartImporter
         if (p.Contains('%') || Launcher.IsUrl(p)) return p;
         // With folder D:\PStart, "..\Apps\x.exe" becomes D:\Apps\x.exe before MakePortable; if
         // anything throws, the trimmed text is kept.
-        try { return Launcher.MakePortable(Path.IsPathFullyQualified(p) ? p : Path.GetFullPath(p, folder)); }
+        try { return Launcher.MakePortable(Path.GetFullPath(Path.Combine(folder, p))); }
         catch { return p; }
     }
 

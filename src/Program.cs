@@ -66,14 +66,14 @@ static class Program
             {
                 // Another program may be holding the file; it is left untouched.
                 ThemedDialog.Info(null, "Can't open the settings",
-                    $"Orbit Launcher couldn't open {Store.DataFile}. Another program (antivirus or a sync tool, for example) " +
+                    $"Orbit Launcher couldn't open {Store.DataPath}. Another program (antivirus or a sync tool, for example) " +
                     $"may be using it, or the drive had a problem.\n\n{Store.LoadProblem}\n\n" +
                     $"Nothing was changed. Try starting Orbit Launcher again in a moment.");
                 return;
             }
             string spared = Store.DamagedCopyPath is null ? "" : $"\n\nA copy of the file was kept as {Path.GetFileName(Store.DamagedCopyPath)}.";
             int choice = ThemedDialog.Ask(null, "The settings file has a mistake",
-                $"{Store.DataFile} couldn't be read:\n{Store.LoadProblem}{spared}\n\n" +
+                $"{Store.DataPath} couldn't be read:\n{Store.LoadProblem}{spared}\n\n" +
                 $"Start with the newest backup, or close Orbit Launcher so you can fix the file in Notepad?",
                 "Use the newest backup", "Close and fix it");
             // Index 0 recovers; 1 opens the file in Notepad and exits; closing the box returns -1

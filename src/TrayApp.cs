@@ -139,7 +139,7 @@ sealed class TrayApp : ApplicationContext
 
         // The panel opens on the first run, when the setting asks for it, or after any load other
         // than a clean one. Recovery messages then have the panel as their owner.
-        if (firstRun || Store.Settings.ShowPanelOnStartup || load != Store.LoadResult.FileUsed) _panel.ShowPanel();
+        if (firstRun || Store.Settings.ShowPanelOnStartup || load != Store.LoadResult.Loaded) _panel.ShowPanel();
 
         // Only the first matching branch runs. An import count comes first. Then an empty
         // first-run list offers to find apps (Ask returns 0 for the first button). Then come the
@@ -630,7 +630,7 @@ sealed class TrayApp : ApplicationContext
     }
 
     /// <summary> A null path asks which file instead of using one already known.</summary>
-    public void ImportPStart(IWin32Window? owner, string? path)
+    public void ImportPStart(IWin32Window? owner, string? path = null)
     {
         // With no path given, a file dialog asks for one. Cancelling it changes nothing.
         if (path is null)
@@ -815,8 +815,8 @@ sealed class TrayApp : ApplicationContext
     {
         // Saves first, so the backup contains the current state.
         Store.Save();
-        // force: true asks the store for a backup now, regardless of its schedule.
-        string? path = Store.HasFileToBackUp ? Store.BackupTo(folderSetting, force: true) : null;
+        // manual: true marks the backup as asked for by name.
+        string? path = Store.HasFileToBackUp ? Store.BackupTo(folderSetting, manual: true) : null;
         if (path is null)
         {
             // Shows the store's last error, or a fallback text when there was no file to back up.
@@ -857,7 +857,7 @@ sealed class TrayApp : ApplicationContext
     {
         // Returns true without asking when there is no file to back up yet, or when the backup
         // gave a path.
-        if (!Store.HasFileToBackUp || Store.BackupNow(force: false) is not null) return true;
+        if (!Store.HasFileToBackUp || Store.BackupNow(manual: false) is not null) return true;
         // Otherwise the user decides whether the change goes ahead without a backup.
         return ThemedDialog.Confirm(owner, "Couldn't make a backup",
             $"Orbit Launcher couldn't back up your current list first.\n\n{Store.LastBackupError}\n\nContinue anyway, without a backup?",

@@ -42,12 +42,11 @@ internal static class OneDrive
     /// The authorize and token endpoints are added to this base by plain concatenation, so the
     /// trailing slash is needed.
     /// </summary>
-    private const string Authority = "https://login.microsoftonline.com/common/oauth2/v2.0/";
+    private static string Authority => Store.Settings.OneDriveAuthority;
     /// <summary>
-    /// Send puts relative paths after this base and accepts only absolute addresses whose host is
-    /// graph.microsoft.com.
+    /// Send puts relative paths after this base and accepts only absolute addresses on its host.
     /// </summary>
-    private const string Graph = "https://graph.microsoft.com/v1.0";
+    private static string Graph => Store.Settings.OneDriveGraph;
 
     /// <summary>Files this size or smaller go up in one go; bigger ones go up a piece at a time.</summary>
     private const long SimpleMax = 4L * 1024 * 1024;
@@ -587,10 +586,10 @@ internal static class OneDrive
     private static async Task<HttpResponseMessage> Send(
         HttpMethod method, string path, Func<HttpContent?>? content, CancellationToken stop)
     {
-        // Example: a nextLink on graph.microsoft.com passes the host check. A complete address on
+        // Example: a nextLink on the Graph host passes the host check. A complete address on
         // any other host stops before a token is attached.
-        string url = path.StartsWith("https://", StringComparison.Ordinal) ? path : Graph + path;
-        if (new Uri(url).Host != "graph.microsoft.com")
+        string url = path.StartsWith(new Uri(Graph).Scheme + "://", StringComparison.Ordinal) ? path : Graph + path;
+        if (new Uri(url).Host != new Uri(Graph).Host)
             throw new OneDriveException("OneDrive sent an unexpected link, so Orbit Launcher stopped.");
 
         // Runs at most twice. The first try uses the cached token and the second forces a refresh;
