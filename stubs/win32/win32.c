@@ -7,6 +7,8 @@
  */
 #include <stdint.h>
 #include <sys/stat.h>
+#include <fcntl.h>
+#include <unistd.h>
 
 typedef void *GpBitmap;
 extern int GdipCreateBitmapFromScan0(int w, int h, int stride, int format, void *scan0, GpBitmap *bitmap);
@@ -65,7 +67,7 @@ uintptr_t SHGetFileInfoW(const uint16_t *path, uint32_t attrs, SHFILEINFOW *info
             uint32_t c = 0;
             if (folder) { if (y >= s / 4 && (y > s / 3 || x < s / 2)) c = 0xFFE8B84A; }          /* tab and body */
             else if (x >= s / 6 && x < s - s / 6) c = (x == s / 6 || x == s - s / 6 - 1 || y == 0 || y == s - 1) ? 0xFF808080 : 0xFFFFFFFF;
-            if (c && (flags & 0x10000)) c = 0xFF000000 | ((c & 0xFEFEFE) >> 1) + 0x194C7F;      /* SHGFI_SELECTED: half highlight blue */
+            if (c && (flags & 0x10000)) c = 0xFF000000 | (((c & 0xFEFEFE) >> 1) + 0x194C7F);      /* SHGFI_SELECTED: half highlight blue */
             GdipBitmapSetPixel(bmp, x, y, c);
         }
     info->hIcon = bmp;
@@ -78,4 +80,22 @@ uintptr_t SHGetFileInfoW(const uint16_t *path, uint32_t attrs, SHFILEINFOW *info
 void *GetCurrentProcess(void) { return (void *)(intptr_t)-1; }
 int EmptyWorkingSet(void *process) { return 1; }
 
-/* DriveEject's calls */
+/* DriveEject's calls: the volume is the stand-in drive folder; the lock, dismount and eject succeed */
+void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t creation, uint32_t flags, void *tmpl)
+{
+    char p[1024]; int n = 0;
+    for (; name[n] && n < 1023; n++) p[n] = (char)name[n];
+    p[n] = 0;
+    int fd = open(p, O_RDONLY);
+    return fd < 0 ? (void *)(intptr_t)-1 : (void *)(intptr_t)(fd + 1);  /* errno is the last error */
+}
+int DeviceIoControl(void *dev, uint32_t code, void *in, int inSize, void *out, int outSize, int *returned, void *overlapped)
+{
+    if (returned) *returned = 0;
+    return dev != (void *)(intptr_t)-1;
+}
+int CloseHandle(void *h) { return close((int)(intptr_t)h - 1) == 0; }
+
+/* user32: DPI awareness, and messages to controls Mono draws itself (the cue banner) */
+int SetProcessDPIAware(void) { return 1; }
+intptr_t SendMessageW(void *hwnd, int msg, intptr_t wparam, const uint16_t *lparam) { return 0; }

@@ -1,7 +1,0 @@
-namespace OrbitLauncher.Tests;
-
-public class Smoke
-{
-    [Fact]
-    public void Runs() => Assert.True(true);
-}
