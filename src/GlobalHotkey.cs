@@ -20,8 +20,9 @@ internal sealed class GlobalHotkey : NativeWindow, IDisposable
     private bool _registered;
     public event EventHandler? Pressed;
 
-    /// <summary>A message-only window (parent HWND_MESSAGE) receives the hotkey.</summary>
-    public GlobalHotkey() => CreateHandle(new CreateParams { Parent = new IntPtr(-3) });
+    /// <summary>A message-only window (parent HWND_MESSAGE) receives the hotkey. Mono's X11 windows
+    /// have no message-only kind, so there it is a hidden top-level window.</summary>
+    public GlobalHotkey() => CreateHandle(new CreateParams { Caption = "", Parent = Environment.OSVersion.Platform == PlatformID.Unix ? IntPtr.Zero : new IntPtr(-3) });
 
     public static bool IsOff(string? spec) => string.IsNullOrWhiteSpace(spec) || spec.Trim().Equals("Off", StringComparison.OrdinalIgnoreCase);
     public bool Register(string spec)
