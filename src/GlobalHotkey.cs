@@ -63,5 +63,6 @@ internal sealed class GlobalHotkey : NativeWindow, IDisposable
         if (m.Msg == WM_HOTKEY) Pressed?.Invoke(this, EventArgs.Empty);
         base.WndProc(ref m);
     }
-    public void Dispose() { Unregister(); DestroyHandle(); }
+    // Mono's X11 destroy casts every window to a control's, so there the handle is only let go.
+    public void Dispose() { Unregister(); if (Environment.OSVersion.Platform == PlatformID.Unix) ReleaseHandle(); else DestroyHandle(); }
 }

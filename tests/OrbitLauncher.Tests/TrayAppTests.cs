@@ -1,0 +1,82 @@
+using System.IO;
+using System.Reflection;
+
+namespace OrbitLauncher.Tests;
+
+// Starts TrayApp the way Program does, on a saved list in a temporary folder, under Xvfb.
+[Collection("Store")]
+public class TrayAppTests : IDisposable
+{
+    readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "orbit-tray-" + Guid.NewGuid().ToString("N"))).FullName;
+    readonly TrayApp _app;
+
+    public TrayAppTests()
+    {
+        Store.UseFolderForTests(_dir);
+        var group = LaunchItem.NewGroup("Tools");
+        group.Children.Add(new LaunchItem { Name = "Editor", Path = "/bin/true" });
+        var set = LaunchItem.NewSet("Morning");
+        set.Children.Add(new LaunchItem { Name = "Mail", Path = "/bin/true" });
+        Store.Items.AddRange([new LaunchItem { Name = "Shell", Path = "/bin/sh" }, LaunchItem.NewSeparator(), group, set]);
+        Store.Settings.ShowPanelOnStartup = false;
+        Store.Save();
+        Store.UseFolderForTests(_dir);
+        _app = new TrayApp(Store.Load());
+    }
+
+    T Field<T>(string name) => (T)typeof(TrayApp).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_app)!;
+
+    public void Dispose()
+    {
+        Field<GlobalHotkey>("_hotkey").Dispose();
+        Field<NotifyIcon>("_tray").Dispose();
+        Field<PanelForm>("_panel").Dispose();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    [Fact]
+    public void TrayMenuHoldsTheSavedItemsGroupsAndSets()
+    {
+        var items = Field<ContextMenuStrip>("_trayMenu").Items.Cast<ToolStripItem>().ToList();
+        var texts = items.Select(i => i.Text).ToList();
+        Assert.Contains("Shell", texts);
+        var tools = Assert.IsType<ToolStripMenuItem>(items.Single(i => i.Text == "Tools"));
+        Assert.Contains("Editor", tools.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
+        Assert.Contains(texts, t => t.Contains("Morning"));
+        Assert.Contains("Show panel", texts);
+        Assert.Contains("Settings…", texts);
+        Assert.Contains("Exit", texts);
+    }
+
+    [Fact]
+    public void ThemeSwitchRepaintsOpenFormsWithTheNewPalette()
+    {
+        var panel = Field<PanelForm>("_panel");
+        int raised = 0;
+        EventHandler count = (_, _) => raised++;
+        Theme.Changed += count;
+        try
+        {
+            Theme.Use("Dark");
+            Assert.Equal(1, raised);
+            Assert.Equal(Theme.Current.Background, panel.BackColor);
+            var dark = panel.BackColor;
+            Theme.Use("Light");
+            Assert.NotEqual(dark, panel.BackColor);
+            Assert.Equal(Theme.Current.Background, panel.BackColor);
+        }
+        finally { Theme.Changed -= count; }
+    }
+
+    [Fact]
+    public void HotKeyMessageShowsTheHiddenPanel()
+    {
+        var panel = Field<PanelForm>("_panel");
+        var hotkey = Field<GlobalHotkey>("_hotkey");
+        var press = typeof(GlobalHotkey).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        object[] message = [Message.Create(hotkey.Handle, 0x0312, (IntPtr)1, IntPtr.Zero)];
+        Assert.False(panel.Visible);
+        press.Invoke(hotkey, message);
+        Assert.True(panel.Visible);
+    }
+}
