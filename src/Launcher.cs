@@ -127,7 +127,8 @@ public static class Launcher
     {
         string path = Resolve(item.Path);
         if (!Exists(path)) throw new FileNotFoundException("Not found: " + path);
-        var start = new ProcessStartInfo(path) { UseShellExecute = true, Arguments = Expand(item.Arguments ?? "") };
+        var start = !OnWindows && (IsUrl(path) || Directory.Exists(path)) ? Shell(path)
+            : new ProcessStartInfo(path) { UseShellExecute = true, Arguments = Expand(item.Arguments ?? "") };
         // Starts in the chosen folder, or else in the program's own.
         if (!IsUrl(path))
             start.WorkingDirectory = !string.IsNullOrWhiteSpace(item.StartIn) ? Resolve(item.StartIn)
@@ -142,9 +143,14 @@ public static class Launcher
     public static bool CanRunAsAdmin(string path) =>
         OnWindows && AdminKinds.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Opens an address or folder with the desktop's own program; Mono's shell execute doesn't reach xdg-open.</summary>
+    static ProcessStartInfo Shell(string target) => OnWindows
+        ? new ProcessStartInfo(target) { UseShellExecute = true }
+        : new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false };
+
     public static void OpenUrl(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
+        try { Process.Start(Shell(url))?.Dispose(); }
         catch (Exception e) { ThemedDialog.Info(null, "Couldn't open the link", url + "\n\n" + e.Message); }
     }
 
@@ -155,7 +161,7 @@ public static class Launcher
         {
             if (isDefault) Directory.CreateDirectory(folder);
             if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("Not found: " + folder);
-            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true })?.Dispose();
+            Process.Start(Shell(folder))?.Dispose();
         }
         catch (Exception e) { ThemedDialog.Info(owner, "Couldn't open the folder", e.Message); }
     }
