@@ -127,7 +127,7 @@ public static class Launcher
     {
         string path = Resolve(item.Path);
         if (!Exists(path)) throw new FileNotFoundException("Not found: " + path);
-        var start = !OnWindows && (IsUrl(path) || Directory.Exists(path)) ? Shell(path)
+        var start = !OnWindows && (IsUrl(path) || Directory.Exists(path) || Native.access(path, 1) != 0) ? Shell(path)
             : new ProcessStartInfo(path) { UseShellExecute = true, Arguments = Expand(item.Arguments ?? "") };
         // Starts in the chosen folder, or else in the program's own.
         if (!IsUrl(path))
@@ -143,7 +143,7 @@ public static class Launcher
     public static bool CanRunAsAdmin(string path) =>
         OnWindows && AdminKinds.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Opens an address or folder with the desktop's own program; Mono's shell execute doesn't reach xdg-open.</summary>
+    /// <summary>Opens an address, folder or document with the desktop's own program; Mono's shell execute doesn't reach xdg-open.</summary>
     static ProcessStartInfo Shell(string target) => OnWindows
         ? new ProcessStartInfo(target) { UseShellExecute = true }
         : new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false };

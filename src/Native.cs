@@ -29,6 +29,8 @@ static partial class Native
     [DllImport("kernel32.dll", SetLastError = true)] public static extern bool CloseHandle(IntPtr handle);
     /// <summary>The C library's readlink, for the /proc links DriveEject reads off Windows.</summary>
     [DllImport("libc", SetLastError = true)] public static extern int readlink(string path, byte[] buffer, int size);
+    /// <summary>The C library's access, for telling a program (X_OK, 1) from a document off Windows.</summary>
+    [DllImport("libc")] public static extern int access(string path, int mode);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct SHFILEINFO

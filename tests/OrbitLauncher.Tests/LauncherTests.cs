@@ -62,6 +62,28 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void ADocumentIsHandedToTheDesktopsOpener()
+    {
+        // An "xdg-open" in Apps, first on PATH, that writes what it is given as the scripts do.
+        var opener = Path.Combine(Path.GetDirectoryName(Script("xdg-open"))!, "xdg-open");
+        File.Move(opener + ".sh", opener);
+        File.WriteAllText(Path.Combine(_dir, "notes.txt"), "not a program");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(opener) + ":" + path);
+        try
+        {
+            var item = new LaunchItem { Kind = ItemKind.App, Name = "Notes", Path = "notes.txt" };
+            // Closes the "Couldn't start" dialog a wrong start would show.
+            using var closer = new System.Windows.Forms.Timer { Interval = 50 };
+            closer.Tick += (_, _) => Application.OpenForms.OfType<ThemedDialog>().FirstOrDefault()?.Close();
+            closer.Start();
+            Assert.True(Launcher.Run(item, false, null));
+            Assert.Equal(Path.Combine(_dir, "notes.txt"), OutputOf("xdg-open")[0]);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [Fact]
     public void ASetRunsItsAppsForThisPcInOrder()
     {
         Script("first"); Script("second"); Script("elsewhere");
