@@ -602,10 +602,10 @@ public static class Store
             try { File.Delete(old); } catch { }
     }
 
-    public static void Restore(string backupFile)
+    public static void Restore(string backupText)
     {
         // A parse failure throws here before any state changes.
-        Data = Parse(File.ReadAllText(backupFile));
+        Data = Parse(backupText);
         _savingBlocked = false; // The file named on that screen has just been loaded and read
         // Save backs up the current file first when that is due, so restoring over it still leaves
         // a copy.

@@ -794,10 +794,15 @@ sealed class TrayApp : ApplicationContext
 
         // The user confirms before the safety backup runs, so declining changes nothing.
         if (!ThemedDialog.Confirm(owner, "Restore backup", $"Replace your current settings and list with “{Path.GetFileName(dialog.FileName)}”?\n\nYour current settings are backed up first.", "Restore")) return false;
-        if (!SafetyBackup(owner)) return false;
 
-        // If restoring throws, the safety backup just taken is kept and the error is shown.
-        try { Store.Restore(dialog.FileName); }
+        // If restoring throws, the safety backup just taken is kept and the error is shown. The chosen
+        // backup is read first, since the safety backup's pruning may delete it when it's the oldest kept.
+        try
+        {
+            string chosen = File.ReadAllText(dialog.FileName);
+            if (!SafetyBackup(owner)) return false;
+            Store.Restore(chosen);
+        }
         catch (Exception ex) { ThemedDialog.Info(owner, "Couldn't restore", ex.Message); return false; }
 
         // Re-applies the restored theme, hot key and panel settings. The hot key result is not

@@ -75,7 +75,7 @@ public class StoreTests : IDisposable
         Store.Items[0] = App("replaced");
         Store.Save();
 
-        Store.Restore(backup);
+        Store.Restore(File.ReadAllText(backup));
         Assert.Equal("kept", Store.Items.Single().Name);
         Assert.Equal("kept", Store.Parse(File.ReadAllText(Store.DataPath)).Items.Single().Name);
     }
