@@ -476,7 +476,7 @@ sealed class PanelForm : ThemedForm
         _menu.Items.Add(Menus.Item("Back up drive…", () => _app.BackUpDrive(this)));
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(Menus.Item("Check for updates…", () => _app.CheckForUpdatesNow(this)));
-        var coffee = Menus.Item("Buy me a coffee", () => Launcher.OpenUrl("https://ko-fi.com/example-maker"));
+        var coffee = Menus.Item("Buy me a coffee", () => Launcher.OpenUrl(TrayApp.CoffeeUrl));
         coffee.ToolTipText = "Your support helps keep Orbit Launcher alive and pays for new updates.";
         _menu.Items.Add(coffee);
         _menu.Items.Add(Menus.Item("About Orbit Launcher", () => _app.ShowAbout(this)));

@@ -672,7 +672,7 @@ internal sealed class SettingsForm : ThemedForm
         Card();
         Note("Your support helps keep Orbit Launcher alive and pays for new updates.");
         var coffee = new ThemedButton("☕  Buy me a coffee", ButtonKind.Primary);
-        coffee.Click += (_, _) => Launcher.OpenUrl("https://ko-fi.com/example-maker");
+        coffee.Click += (_, _) => Launcher.OpenUrl(TrayApp.CoffeeUrl);
         Buttons(coffee);
 
         // Closes the last page so it gets its height before the tallest page is measured.

@@ -141,6 +141,8 @@ public static class Updater
         catch (Exception ex) when (ex is UpdateException or HttpRequestException or IOException or UnauthorizedAccessException or OperationCanceledException or ArgumentException)
         {
             Log($"Installing {offer.Version} failed: {ex.GetBaseException().Message}");
+            // Progress reports are posted to the caller's thread; this lets those already posted arrive before the failure does.
+            await Task.Yield();
             throw ex as UpdateException ?? new UpdateException(ex.GetBaseException().Message);
         }
         finally { try { File.Delete(download); } catch { } }
