@@ -387,7 +387,9 @@ internal static class DriveBackup
 		{
 			var psi = new ProcessStartInfo(sevenZip)
 			{
-				WorkingDirectory = root,
+				// Made full: off Windows, Mono starts the process in the folder exactly as written,
+				// which the root's trailing backslash would spoil.
+				WorkingDirectory = Path.GetFullPath(root),
 				UseShellExecute = false,
 				CreateNoWindow = true,
 				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
