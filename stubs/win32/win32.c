@@ -1,23 +1,75 @@
 /*
  * Stands in for Windows' user32.dll, shell32.dll, dwmapi.dll, kernel32.dll and psapi.dll when Orbit Launcher
  * runs under Mono on Linux (OrbitLauncher.exe.config maps those names to libwin32.so). Each export answers as
- * Windows does in the plain case: hot keys are kept in a table (an id or a chord already taken fails), windows
- * are always enabled and come to the front, and SHGetFileInfo draws a folder or page icon by what the path is.
+ * Windows does in the plain case: windows are always enabled and come to the front, and SHGetFileInfo draws a
+ * folder or page icon by what the path is. Hot keys are real: RegisterHotKey grabs the chord on the X root window
+ * on the stand-in's own Xlib connection (failing, as Windows does, when another client holds it), and a thread
+ * posts WM_HOTKEY for each press as the ClientMessage Mono's X11 driver turns into a posted message.
  * Under Mono an HICON is a libgdiplus image, which is what Icon.FromHandle reads, so the icons are drawn there.
  */
 #include <stdint.h>
 #include <sys/stat.h>
 #include <fcntl.h>
 #include <unistd.h>
+#include <pthread.h>
+#include <X11/Xlib.h>
 
 typedef void *GpBitmap;
 extern int GdipCreateBitmapFromScan0(int w, int h, int stride, int format, void *scan0, GpBitmap *bitmap);
 extern int GdipBitmapSetPixel(GpBitmap bitmap, int x, int y, uint32_t argb);
 extern int GdipDisposeImage(GpBitmap image);
 
-/* user32: hot keys, one row per registration */
-static struct { void *hwnd; int id; unsigned mods, vk; } keys[64];
-static int nkeys;
+/* user32: hot keys, one row per registration, each grabbed also with Lock and NumLock (Mod2) held */
+static struct { void *hwnd; int id; unsigned mods, vk; int code; } keys[64];
+static int nkeys, refused, held;
+static Display *dpy;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static XErrorHandler before;
+static const unsigned locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
+
+static int OnError(Display *d, XErrorEvent *e)
+{
+    if (d != dpy) return before ? before(d, e) : 0;
+    if (e->error_code == BadAccess) refused = 1;  /* another client holds the chord */
+    return 0;
+}
+
+/* MOD_ALT, MOD_CONTROL, MOD_SHIFT, MOD_WIN as X modifiers */
+static unsigned XMods(unsigned mods)
+{
+    return (mods & 1 ? Mod1Mask : 0) | (mods & 2 ? ControlMask : 0) | (mods & 4 ? ShiftMask : 0) | (mods & 8 ? Mod4Mask : 0);
+}
+
+/* Reads the grabbed presses. Each lets the keyboard go at once, so the focused window still sees the keys let
+ * go, as on Windows; until the key is up again its repeats are not presses (MOD_NOREPEAT). */
+static void *ReadKeys(void *unused)
+{
+    Atom post = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
+    char down[32];
+    for (XEvent e;;) {
+        if (held && !XPending(dpy)) {  /* repeats sent before the key went up are read before it counts as up */
+            XQueryKeymap(dpy, down);
+            if (!(down[held / 8] & 1 << held % 8) && !XPending(dpy)) held = 0;
+            else { usleep(20000); continue; }
+        }
+        XNextEvent(dpy, &e);
+        if (e.type != KeyPress) continue;
+        XUngrabKeyboard(dpy, e.xkey.time);
+        XFlush(dpy);
+        if ((int)e.xkey.keycode == held) continue;
+        held = e.xkey.keycode;
+        pthread_mutex_lock(&lock);
+        for (int i = 0; i < nkeys; i++)
+            if (keys[i].code == held && XMods(keys[i].mods) == (e.xkey.state & (Mod1Mask | ControlMask | ShiftMask | Mod4Mask))) {
+                XEvent m = { .xclient = { .type = ClientMessage, .window = (Window)keys[i].hwnd, .message_type = post, .format = 32 } };
+                m.xclient.data.l[0] = (long)keys[i].hwnd; m.xclient.data.l[1] = 0x0312; m.xclient.data.l[2] = keys[i].id;
+                XSendEvent(dpy, m.xclient.window, False, 0, &m);
+                XFlush(dpy);
+            }
+        pthread_mutex_unlock(&lock);
+    }
+    return 0;
+}
 
 int RegisterHotKey(void *hwnd, int id, unsigned mods, unsigned vk)
 {
@@ -25,15 +77,45 @@ int RegisterHotKey(void *hwnd, int id, unsigned mods, unsigned vk)
     for (int i = 0; i < nkeys; i++)
         if ((keys[i].hwnd == hwnd && keys[i].id == id) || (keys[i].mods == mods && keys[i].vk == vk)) return 0;
     if (nkeys == 64) return 0;
-    keys[nkeys].hwnd = hwnd; keys[nkeys].id = id; keys[nkeys].mods = mods; keys[nkeys].vk = vk; nkeys++;
+    if (!dpy) {
+        XInitThreads();  /* the reading thread and the caller share the connection */
+        if (!(dpy = XOpenDisplay(0))) return 0;
+        pthread_t t;
+        pthread_create(&t, 0, ReadKeys, 0);
+    }
+    /* letters, digits and space have their ASCII keysyms as virtual-key codes; F1 to F24 follow XK_F1 */
+    KeySym sym = vk == 0x20 || (vk >= 0x30 && vk <= 0x39) || (vk >= 0x41 && vk <= 0x5A) ? vk : vk >= 0x70 && vk <= 0x87 ? 0xFFBE + vk - 0x70 : 0;
+    int code = sym ? XKeysymToKeycode(dpy, sym) : 0;
+    if (!code) return 0;
+    Window root = DefaultRootWindow(dpy);
+    refused = 0;
+    before = XSetErrorHandler(OnError);
+    for (int i = 0; i < 4; i++) XGrabKey(dpy, code, XMods(mods) | locks[i], root, False, GrabModeAsync, GrabModeAsync);
+    XSync(dpy, False);
+    if (refused)  /* let go of the variants that were granted */
+        for (int i = 0; i < 4; i++) XUngrabKey(dpy, code, XMods(mods) | locks[i], root);
+    XSync(dpy, False);
+    XSetErrorHandler(before);
+    if (refused) return 0;
+    pthread_mutex_lock(&lock);
+    keys[nkeys].hwnd = hwnd; keys[nkeys].id = id; keys[nkeys].mods = mods; keys[nkeys].vk = vk; keys[nkeys].code = code; nkeys++;
+    pthread_mutex_unlock(&lock);
     return 1;
 }
 
 int UnregisterHotKey(void *hwnd, int id)
 {
-    for (int i = 0; i < nkeys; i++)
-        if (keys[i].hwnd == hwnd && keys[i].id == id) { keys[i] = keys[--nkeys]; return 1; }
-    return 0;
+    pthread_mutex_lock(&lock);
+    int found = 0;
+    for (int i = 0; i < nkeys && !found; i++)
+        if (keys[i].hwnd == hwnd && keys[i].id == id) {
+            for (int j = 0; j < 4; j++) XUngrabKey(dpy, keys[i].code, XMods(keys[i].mods) | locks[j], DefaultRootWindow(dpy));
+            XFlush(dpy);
+            keys[i] = keys[--nkeys];
+            found = 1;
+        }
+    pthread_mutex_unlock(&lock);
+    return found;
 }
 
 int SetForegroundWindow(void *hwnd) { return hwnd != 0; }

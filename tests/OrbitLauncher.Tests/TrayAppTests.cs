@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace OrbitLauncher.Tests;
 
@@ -78,5 +79,26 @@ public class TrayAppTests : IDisposable
         Assert.False(panel.Visible);
         press.Invoke(hotkey, message);
         Assert.True(panel.Visible);
+    }
+
+    [DllImport("libX11")] static extern IntPtr XOpenDisplay(string? name);
+    [DllImport("libX11")] static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11")] static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+    [DllImport("libX11")] static extern int XGrabKey(IntPtr display, int keycode, uint modifiers, IntPtr window, bool ownerEvents, int pointerMode, int keyboardMode);
+    [DllImport("libX11")] static extern int XSync(IntPtr display, bool discard);
+    [DllImport("libX11")] static extern int XCloseDisplay(IntPtr display);
+
+    [Fact]
+    public void HotKeyAnotherProgramHoldsIsRefused()
+    {
+        var other = XOpenDisplay(null);  // another X client, holding Ctrl+Alt+P (ControlMask | Mod1Mask)
+        try
+        {
+            XGrabKey(other, XKeysymToKeycode(other, (IntPtr)'p'), 4 | 8, XDefaultRootWindow(other), false, 1, 1);
+            XSync(other, false);
+            Store.Settings.Hotkey = "Ctrl+Alt+P";
+            Assert.False(_app.ApplySettings());
+        }
+        finally { XCloseDisplay(other); }
     }
 }
