@@ -4,13 +4,19 @@
  * Windows does in the plain case: windows are always enabled and come to the front, and SHGetFileInfo draws a
  * folder or page icon by what the path is. Hot keys are real: RegisterHotKey grabs the chord on the X root window
  * on the stand-in's own Xlib connection (failing, as Windows does, when another client holds it), and a thread
- * posts WM_HOTKEY for each press as the ClientMessage Mono's X11 driver turns into a posted message.
+ * posts WM_HOTKEY for each press as the ClientMessage Mono's X11 driver turns into a posted message. Locking the
+ * drive (the stand-in drive folder) is real too: it fails while another process uses the folder.
  * Under Mono an HICON is a libgdiplus image, which is what Icon.FromHandle reads, so the icons are drawn there.
  */
 #include <stdint.h>
 #include <sys/stat.h>
 #include <fcntl.h>
 #include <unistd.h>
+#include <dirent.h>
+#include <errno.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
 #include <pthread.h>
 #include <X11/Xlib.h>
 
@@ -162,7 +168,9 @@ uintptr_t SHGetFileInfoW(const uint16_t *path, uint32_t attrs, SHFILEINFOW *info
 void *GetCurrentProcess(void) { return (void *)(intptr_t)-1; }
 int EmptyWorkingSet(void *process) { return 1; }
 
-/* DriveEject's calls: the volume is the stand-in drive folder; the lock, dismount and eject succeed */
+/* DriveEject's calls: the volume is the stand-in drive folder. Its lock fails with a sharing violation (32) while
+ * another process runs from the folder, works in it or has a file in it open (read from /proc, as DriveEject does
+ * here); the dismount and eject succeed. */
 void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t creation, uint32_t flags, void *tmpl)
 {
     char p[1024]; int n = 0;
@@ -171,10 +179,51 @@ void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *s
     int fd = open(p, O_RDONLY);
     return fd < 0 ? (void *)(intptr_t)-1 : (void *)(intptr_t)(fd + 1);  /* errno is the last error */
 }
+
+/* Whether the /proc link leads into the folder */
+static int Under(const char *link, const char *dir)
+{
+    char to[1024];
+    ssize_t len = readlink(link, to, sizeof to - 1);
+    size_t n = strlen(dir);
+    if (len < 0) return 0;
+    to[len] = 0;
+    return strncmp(to, dir, n) == 0 && (to[n] == 0 || to[n] == '/');
+}
+
+static int InUse(const char *dir)
+{
+    char path[600];
+    int used = 0;
+    DIR *procs = opendir("/proc");
+    for (struct dirent *p; !used && procs && (p = readdir(procs));) {
+        if (atoi(p->d_name) <= 0 || atoi(p->d_name) == getpid()) continue;
+        snprintf(path, sizeof path, "/proc/%s/exe", p->d_name);
+        used = Under(path, dir);
+        snprintf(path, sizeof path, "/proc/%s/cwd", p->d_name);
+        used |= Under(path, dir);
+        snprintf(path, sizeof path, "/proc/%s/fd", p->d_name);
+        DIR *fds = opendir(path);
+        for (struct dirent *f; !used && fds && (f = readdir(fds));) {
+            snprintf(path, sizeof path, "/proc/%s/fd/%s", p->d_name, f->d_name);
+            used = Under(path, dir);
+        }
+        if (fds) closedir(fds);
+    }
+    if (procs) closedir(procs);
+    return used;
+}
+
 int DeviceIoControl(void *dev, uint32_t code, void *in, int inSize, void *out, int outSize, int *returned, void *overlapped)
 {
     if (returned) *returned = 0;
-    return dev != (void *)(intptr_t)-1;
+    if (dev == (void *)(intptr_t)-1) return 0;
+    char link[64], dir[1024];
+    snprintf(link, sizeof link, "/proc/self/fd/%d", (int)(intptr_t)dev - 1);
+    ssize_t len = code == 0x00090018 ? readlink(link, dir, sizeof dir - 1) : -1;  /* FSCTL_LOCK_VOLUME */
+    if (len > 0) dir[len] = 0;
+    if (len > 0 && InUse(dir)) { errno = 32; return 0; }  /* ERROR_SHARING_VIOLATION, as Mono reads errno */
+    return 1;
 }
 int CloseHandle(void *h) { return close((int)(intptr_t)h - 1) == 0; }
 

@@ -86,6 +86,16 @@ public class DriveEjectTests : IDisposable
         Assert.True(r.Ejected, r.Problem);
     }
 
+    [Fact]
+    public void EjectSaysTheDriveIsInUseWhileAProgramHasAFileOnItOpen()
+    {
+        File.WriteAllText(Path.Combine(_drive, "notes.txt"), "x");
+        _started.Add(Process.Start(new ProcessStartInfo("/bin/sh", $"-c \"exec 3<'{_drive}/notes.txt'; exec sleep 60\"") { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() })!);
+        Thread.Sleep(200);
+        var r = DriveEject.Eject(_drive, 1);
+        Assert.True(r.InUse && !r.Ejected, r.Veto);
+    }
+
     // Rules the jobs rest on.
 
     [Fact]
