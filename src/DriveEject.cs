@@ -283,7 +283,8 @@ internal static class DriveEject
                 using var p = Process.GetProcessById(pid);
                 if (holder.Started.TryGetValue(pid, out var t) && p.StartTime != t) continue;  // a later process got the id
                 p.Kill();
-                if (!p.WaitForExit(5000)) problem = holder.Name + " is still running and using " + DriveName(drive) + ".";
+                // Mono's WaitForExit doesn't wait for a process it didn't start; /proc tells when that one is gone.
+                if (!p.WaitForExit(5000) && !(OnUnix && SpinWait.SpinUntil(() => !Directory.Exists($"/proc/{pid}"), 5000))) problem = holder.Name + " is still running and using " + DriveName(drive) + ".";
             }
             catch (ArgumentException) { }  // already gone
             catch (Exception ex) { problem = ex.Message; }

@@ -50,10 +50,14 @@ public class DriveEjectTests : IDisposable
     [Fact]
     public void ForceCloseEndsTheProgram()
     {
-        var p = Sleep(SleepOnDrive(), Path.GetTempPath());
-        var holder = Holders().Single(h => h.ProcessIds.Contains(p.Id));
+        // Started by a shell, as from the desktop, so the program isn't this process's child.
+        var sh = Process.Start(new ProcessStartInfo("/bin/sh", $"-c '\"{SleepOnDrive()}\" 60 >/dev/null & echo $!; wait'")
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetTempPath() })!;
+        _started.Add(sh);
+        int pid = int.Parse(sh.StandardOutput.ReadLine()!);
+        Thread.Sleep(200);
+        var holder = Holders().Single(h => h.ProcessIds.Contains(pid));
         Assert.Null(DriveEject.ForceClose(holder, _drive));
-        Assert.True(p.HasExited);
         Assert.False(DriveEject.IsRunning(holder));
     }
 
