@@ -18,6 +18,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <pthread.h>
+#include <poll.h>
 #include <X11/Xlib.h>
 
 typedef void *GpBitmap;
@@ -29,6 +30,7 @@ extern int GdipDisposeImage(GpBitmap image);
 static struct { void *hwnd; int id; unsigned mods, vk; int code; } keys[64];
 static int nkeys, refused, held;
 static Display *dpy;
+static Atom post;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static XErrorHandler before;
 static const unsigned locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
@@ -47,31 +49,33 @@ static unsigned XMods(unsigned mods)
 }
 
 /* Reads the grabbed presses. Each lets the keyboard go at once, so the focused window still sees the keys let
- * go, as on Windows; until the key is up again its repeats are not presses (MOD_NOREPEAT). */
+ * go, as on Windows; until the key is up again its repeats are not presses (MOD_NOREPEAT). The connection is
+ * used under the lock only, by this thread and the callers in turn, so it waits on the socket outside it. */
 static void *ReadKeys(void *unused)
 {
-    Atom post = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
     char down[32];
-    for (XEvent e;;) {
+    struct pollfd fd = { ConnectionNumber(dpy), POLLIN };
+    for (XEvent e;; poll(&fd, 1, 50)) {
+        pthread_mutex_lock(&lock);
         if (held && !XPending(dpy)) {  /* repeats sent before the key went up are read before it counts as up */
             XQueryKeymap(dpy, down);
             if (!(down[held / 8] & 1 << held % 8) && !XPending(dpy)) held = 0;
-            else { usleep(20000); continue; }
         }
-        XNextEvent(dpy, &e);
-        if (e.type != KeyPress) continue;
-        XUngrabKeyboard(dpy, e.xkey.time);
-        XFlush(dpy);
-        if ((int)e.xkey.keycode == held) continue;
-        held = e.xkey.keycode;
-        pthread_mutex_lock(&lock);
-        for (int i = 0; i < nkeys; i++)
-            if (keys[i].code == held && XMods(keys[i].mods) == (e.xkey.state & (Mod1Mask | ControlMask | ShiftMask | Mod4Mask))) {
-                XEvent m = { .xclient = { .type = ClientMessage, .window = (Window)keys[i].hwnd, .message_type = post, .format = 32 } };
-                m.xclient.data.l[0] = (long)keys[i].hwnd; m.xclient.data.l[1] = 0x0312; m.xclient.data.l[2] = keys[i].id;
-                XSendEvent(dpy, m.xclient.window, False, 0, &m);
-                XFlush(dpy);
-            }
+        while (XPending(dpy)) {
+            XNextEvent(dpy, &e);
+            if (e.type != KeyPress) continue;
+            XUngrabKeyboard(dpy, e.xkey.time);
+            XFlush(dpy);
+            if ((int)e.xkey.keycode == held) continue;
+            held = e.xkey.keycode;
+            for (int i = 0; i < nkeys; i++)
+                if (keys[i].code == held && XMods(keys[i].mods) == (e.xkey.state & (Mod1Mask | ControlMask | ShiftMask | Mod4Mask))) {
+                    XEvent m = { .xclient = { .type = ClientMessage, .window = (Window)keys[i].hwnd, .message_type = post, .format = 32 } };
+                    m.xclient.data.l[0] = (long)keys[i].hwnd; m.xclient.data.l[1] = 0x0312; m.xclient.data.l[2] = keys[i].id;
+                    XSendEvent(dpy, m.xclient.window, False, 0, &m);
+                    XFlush(dpy);
+                }
+        }
         pthread_mutex_unlock(&lock);
     }
     return 0;
@@ -84,29 +88,27 @@ int RegisterHotKey(void *hwnd, int id, unsigned mods, unsigned vk)
         if ((keys[i].hwnd == hwnd && keys[i].id == id) || (keys[i].mods == mods && keys[i].vk == vk)) return 0;
     if (nkeys == 64) return 0;
     if (!dpy) {
-        XInitThreads();  /* the reading thread and the caller share the connection */
         if (!(dpy = XOpenDisplay(0))) return 0;
+        post = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
         pthread_t t;
         pthread_create(&t, 0, ReadKeys, 0);
     }
+    pthread_mutex_lock(&lock);
     /* letters, digits and space have their ASCII keysyms as virtual-key codes; F1 to F24 follow XK_F1 */
     KeySym sym = vk == 0x20 || (vk >= 0x30 && vk <= 0x39) || (vk >= 0x41 && vk <= 0x5A) ? vk : vk >= 0x70 && vk <= 0x87 ? 0xFFBE + vk - 0x70 : 0;
     int code = sym ? XKeysymToKeycode(dpy, sym) : 0;
-    if (!code) return 0;
     Window root = DefaultRootWindow(dpy);
-    refused = 0;
+    refused = !code;
     before = XSetErrorHandler(OnError);
-    for (int i = 0; i < 4; i++) XGrabKey(dpy, code, XMods(mods) | locks[i], root, False, GrabModeAsync, GrabModeAsync);
+    for (int i = 0; i < 4 && code; i++) XGrabKey(dpy, code, XMods(mods) | locks[i], root, False, GrabModeAsync, GrabModeAsync);
     XSync(dpy, False);
-    if (refused)  /* let go of the variants that were granted */
+    if (refused && code)  /* let go of the variants that were granted */
         for (int i = 0; i < 4; i++) XUngrabKey(dpy, code, XMods(mods) | locks[i], root);
     XSync(dpy, False);
     XSetErrorHandler(before);
-    if (refused) return 0;
-    pthread_mutex_lock(&lock);
-    keys[nkeys].hwnd = hwnd; keys[nkeys].id = id; keys[nkeys].mods = mods; keys[nkeys].vk = vk; keys[nkeys].code = code; nkeys++;
+    if (!refused) { keys[nkeys].hwnd = hwnd; keys[nkeys].id = id; keys[nkeys].mods = mods; keys[nkeys].vk = vk; keys[nkeys].code = code; nkeys++; }
     pthread_mutex_unlock(&lock);
-    return 1;
+    return !refused;
 }
 
 int UnregisterHotKey(void *hwnd, int id)
