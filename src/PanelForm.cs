@@ -221,7 +221,8 @@ sealed class PanelForm : ThemedForm
         {
             // Runs after the resize handling has finished. Once the state is back to Normal and
             // the form is hidden, the early return above ignores the resize this causes, and the
-            // next show starts in the normal state.
+            // next show starts in the normal state. The bounds are kept first, as in HidePanel.
+            RememberBounds();
             Hide();
             WindowState = FormWindowState.Normal;
             Store.Save();

@@ -101,4 +101,27 @@ public class TrayAppTests : IDisposable
         }
         finally { XCloseDisplay(other); }
     }
+
+    [DllImport("libX11")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+    [DllImport("libX11")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport("libX11")] static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, IntPtr[] data, int count);
+
+    [Fact]
+    public void MinimizingThePanelHidesItAndKeepsWhereItWasMoved()
+    {
+        var panel = Field<PanelForm>("_panel");
+        panel.ShowPanel();
+        panel.Location = new Point(123, 77);
+        var wm = XOpenDisplay(null);  // the window manager's part: marks the panel's frame minimized (XA_ATOM is 4)
+        try
+        {
+            XQueryTree(wm, panel.Handle, out _, out var frame, out _, out _);
+            XChangeProperty(wm, frame, XInternAtom(wm, "_NET_WM_STATE", false), (IntPtr)4, 32, 0, [XInternAtom(wm, "_NET_WM_STATE_HIDDEN", false)], 1);
+            XSync(wm, false);
+            for (int i = 0; i < 80 && panel.Visible; i++) { Application.DoEvents(); Thread.Sleep(25); }
+        }
+        finally { XCloseDisplay(wm); }
+        Assert.False(panel.Visible);
+        Assert.Equal(new Point(123, 77), Store.Parse(File.ReadAllText(Store.DataPath)).Settings.PanelBounds!.ToRectangle().Location);
+    }
 }
