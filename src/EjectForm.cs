@@ -174,13 +174,14 @@ internal sealed class EjectForm : ThemedForm
         _ = FirstTry();
     }
 
-    private async Task FirstTry()
+    private async Task FirstTry(Task? step = null)
     {
         try
         {
             // The quick first attempt ejects straight away when nothing holds the drive, and only
-            // falls back to scanning for holders when the drive is reported in use.
-            await EjectNow(quick: true);
+            // falls back to scanning for holders when the drive is reported in use. A later scan
+            // or eject that nothing awaits is handed in as step, so its failure lands here too.
+            await (step ?? EjectNow(quick: true));
         }
         catch (Exception ex)
         {
@@ -444,7 +445,7 @@ internal sealed class EjectForm : ThemedForm
         // While any closable holder is left the list is only redrawn; once none are left a fresh
         // scan decides whether to eject.
         if (_holders.Any(h => h.CanClose)) SetStage(Stage.Found);
-        else _ = FindAndEject(_openFilesChecked);
+        else _ = FirstTry(FindAndEject(_openFilesChecked));
     }
 
     private void CancelAndRestart()
@@ -516,7 +517,7 @@ internal sealed class EjectForm : ThemedForm
             // the first is running.
             _watch.Enabled = false;
             _closedExplorer = false;
-            _ = FindAndEject(_openFilesChecked);
+            _ = FirstTry(FindAndEject(_openFilesChecked));
         }
     }
 
@@ -598,10 +599,10 @@ internal sealed class EjectForm : ThemedForm
                             ForceCloseAllAndEject));
                     if (programs > 0)
                         buttons.Add(("Check again", ButtonKind.Secondary,
-                            () => { _closedExplorer = false; _ = FindAndEject(_openFilesChecked); }));
+                            () => { _closedExplorer = false; _ = FirstTry(FindAndEject(_openFilesChecked)); }));
                 }
                 else buttons.Add(("Try again", ButtonKind.Primary,
-                    () => { _ = FindAndEject(_openFilesChecked); }));
+                    () => { _ = FirstTry(FindAndEject(_openFilesChecked)); }));
                 buttons.Add(("Cancel", ButtonKind.Secondary, CancelAndRestart));
                 break;
             case Stage.Closing:
@@ -625,7 +626,7 @@ internal sealed class EjectForm : ThemedForm
                 Line("Don't unplug it yet. Orbit Launcher starts again when you close this window.",
                      LabelKind.Muted, 8);
                 buttons.Add(("Try again", ButtonKind.Primary,
-                    () => { _ = FindAndEject(true); }));
+                    () => { _ = FirstTry(FindAndEject(true)); }));
                 buttons.Add(("Cancel", ButtonKind.Secondary, CancelAndRestart));
                 break;
         }
