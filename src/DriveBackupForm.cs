@@ -77,6 +77,8 @@ internal sealed class DriveBackupForm : ThemedForm {
     /// window once the run has ended.
     /// </summary>
     private bool _closeWhenStopped;
+    // True while EnoughRoom waits for OneDrive; UpdateControls keeps Back up off until it ends.
+    private bool _checkingRoom;
 
     public DriveBackupForm() {
         _root = DriveBackup.Root();
@@ -326,7 +328,7 @@ internal sealed class DriveBackupForm : ThemedForm {
         _password.Enabled = _again.Enabled = _hint.Enabled = _remember.Enabled = idle && pass;
         // Back up needs no run in progress, at least one ticked entry, and at least one place to
         // save to.
-        _start.Enabled = idle && Ticked.Count > 0 && (_onPc.Checked || _toOneDrive.Checked);
+        _start.Enabled = idle && !_checkingRoom && Ticked.Count > 0 && (_onPc.Checked || _toOneDrive.Checked);
         _close.Text = idle ? "Close" : "Stop";
         _start.Invalidate();
         _close.Invalidate();
@@ -359,11 +361,13 @@ internal sealed class DriveBackupForm : ThemedForm {
             _status.Text = "Checking the room in OneDrive…";
             // Back up stays disabled while waiting for OneDrive. The finally block clears the
             // status and restores the buttons with UpdateControls.
+            _checkingRoom = true;
             _start.Enabled = false;
             long? free;
             // A null result means the free space is unknown, and no OneDrive warning is added.
             try { free = await OneDrive.FreeSpace(CancellationToken.None); }
             finally {
+                _checkingRoom = false;
                 if (!IsDisposed) {
                     _status.Text = "";
                     UpdateControls();

@@ -272,8 +272,8 @@ internal static class OneDrive
             KeepAccessToken(response);
 
             // Reaches the app folder before anything is saved. If it fails, Send throws and no
-            // sign-in is stored. The returned response is not read.
-            await Send(HttpMethod.Get, "/me/drive/special/approot?$select=id", null, stop);
+            // sign-in is stored. The returned response is disposed unread.
+            (await Send(HttpMethod.Get, "/me/drive/special/approot?$select=id", null, stop)).Dispose();
 
             // The label is the owner's email, or the display name if there is no email, or a fixed
             // phrase if neither is given.
