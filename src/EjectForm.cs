@@ -373,9 +373,8 @@ internal sealed class EjectForm : ThemedForm
 
             try
             {
-                var holders = await Sta(() => DriveEject.FindHolders(_request.Drive,
+                _holders = await Sta(() => DriveEject.FindHolders(_request.Drive,
                     _openFilesChecked, new[] { _request.ParentId }, _cancel.Token));
-                _holders = holders;
             }
             catch { _holders = new List<DriveHolder>(); }
             if (IsDisposed || _cancel.IsCancellationRequested) return;
@@ -526,9 +525,9 @@ internal sealed class EjectForm : ThemedForm
         SuspendLayout();
         // Old controls are copied out before Clear, then disposed with their icons, because every
         // rebuild creates new ones.
-        var keep = Controls.Cast<Control>().ToList();
+        var oldControls = Controls.Cast<Control>().ToList();
         Controls.Clear();
-        foreach (var ch in keep)
+        foreach (var ch in oldControls)
         {
             if (ch is PictureBox pb) pb.Image?.Dispose();
             ch.Dispose();
@@ -566,10 +565,10 @@ internal sealed class EjectForm : ThemedForm
                 break;
             case Stage.Found:
                 var programs = _holders.Count(h => h is not null && h.CanClose && h.Kind == DriveHolder.Kinds.Program);
-                // Despite the name, this is true when any program or folder window is listed, and
-                // false when only holders that can't be closed remain.
-                var hasShell = programs > 0 || _holders.Any(h => h.Kind == DriveHolder.Kinds.ExplorerWindow);
-                Line(hasShell ? "These are using " + _driveName : "Windows is using " + _driveName,
+                // True when any closable program or folder window is listed, and false when only
+                // holders that can't be closed remain.
+                var anyClosable = programs > 0 || _holders.Any(h => h.Kind == DriveHolder.Kinds.ExplorerWindow);
+                Line(anyClosable ? "These are using " + _driveName : "Windows is using " + _driveName,
                      LabelKind.Title, 10);
                 if (programs > 0)
                 {
@@ -580,21 +579,21 @@ internal sealed class EjectForm : ThemedForm
                 }
                 else
                 {
-                    Line(hasShell
+                    Line(anyClosable
                         ? "Close these windows, or let Orbit Launcher close them."
                         : "Orbit Launcher can't close these. Wait a moment and try again.", LabelKind.Normal, 12);
                 }
                 y = AddRows(y, pad, inner);
-                var pendingRows = DriveEject.BulkCloseTargets(_holders, _request.Drive).Count;
-                if (hasShell)
+                var bulkTargets = DriveEject.BulkCloseTargets(_holders, _request.Drive).Count;
+                if (anyClosable)
                 {
                     // Example: with three closable programs, two bulk targets give "Force close
                     // drive programs and eject" and three give "Force close all and eject". With
                     // only folder windows, zero targets give "Close them and eject". With programs
                     // but no targets, no primary button appears.
-                    if (pendingRows > 0 || programs == 0)
-                        buttons.Add((pendingRows == 0 ? "Close them and eject"
-                            : pendingRows == programs ? "Force close all and eject"
+                    if (bulkTargets > 0 || programs == 0)
+                        buttons.Add((bulkTargets == 0 ? "Close them and eject"
+                            : bulkTargets == programs ? "Force close all and eject"
                             : "Force close drive programs and eject", ButtonKind.Primary,
                             ForceCloseAllAndEject));
                     if (programs > 0)
@@ -725,8 +724,7 @@ internal sealed class EjectForm : ThemedForm
                 };
                 // ForceClose receives the row's own holder, which it removes from _holders when
                 // the close succeeds.
-                var captured = h;
-                force.Click += (_, __) => ForceClose(captured);
+                force.Click += (_, __) => ForceClose(h);
                 Controls.Add(force);
             }
 

@@ -376,7 +376,7 @@ sealed class PanelForm : ThemedForm
         bool isFolder = isApp && Launcher.IsFolder(sel!);
         // Moving needs a selection and an unfiltered list, because filtered rows do not show the
         // real order.
-        bool unfiltered = sel is not null && !_list.IsFiltering;
+        bool canMove = sel is not null && !_list.IsFiltering;
 
         Menus.Clear(_menu.Items);
         // A set gets "Run all", enabled when it holds at least one app. Anything else gets "Run",
@@ -407,8 +407,8 @@ sealed class PanelForm : ThemedForm
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(Menus.Item("Edit…", EditSelected, sel is not null && !sel.IsSeparator, "F2"));
         _menu.Items.Add(Menus.Item("Remove", RemoveSelected, sel is not null, "Del"));
-        _menu.Items.Add(Menus.Item("Move up", () => MoveSelected(-1), unfiltered, "Ctrl+Up"));
-        _menu.Items.Add(Menus.Item("Move down", () => MoveSelected(1), unfiltered, "Ctrl+Down"));
+        _menu.Items.Add(Menus.Item("Move up", () => MoveSelected(-1), canMove, "Ctrl+Up"));
+        _menu.Items.Add(Menus.Item("Move down", () => MoveSelected(1), canMove, "Ctrl+Down"));
 
         _menu.Items.Add(new ToolStripSeparator());
         if (sel is { IsGroup: true })
@@ -417,8 +417,7 @@ sealed class PanelForm : ThemedForm
         // The sort entry targets the list holding the selection, or the top level when nothing is
         // selected. ContainerOf finds the item owning that list, so that lists inside a set are
         // not offered sorting.
-        var selLoc = _list.SelectedLocation;
-        var owner = selLoc?.List ?? Store.Items;
+        var owner = _list.SelectedLocation?.List ?? Store.Items;
         var parent = LaunchItem.ContainerOf(Store.Items, owner);
         if (parent is not { IsSet: true })   // launch sets run in order: no sorting
             _menu.Items.Add(Menus.Item(owner == Store.Items ? "Sort list A–Z" : "Sort this group A–Z",
