@@ -79,11 +79,11 @@ internal static class DriveBackup
 			// The set compares case-insensitively, so "$Recycle.Bin" and "$RECYCLE.BIN" are both
 			// caught.
 			if (WindowsFolders.Contains(item.Name)) continue;
-			var a = item.Attributes;
+			var attrs = item.Attributes;
 			// Hidden system items are left out.
-			if ((a & FileAttributes.Hidden) != 0 && (a & FileAttributes.System) != 0) continue;
+			if ((attrs & FileAttributes.Hidden) != 0 && (attrs & FileAttributes.System) != 0) continue;
 			// An item that is only hidden, or only system, is still listed.
-			entries.Add(new RootEntry(item.Name, (a & FileAttributes.Directory) != 0));
+			entries.Add(new RootEntry(item.Name, (attrs & FileAttributes.Directory) != 0));
 		}
 		// Folders first, then files; each alphabetically.
 		return entries.OrderByDescending(e => e.IsFolder).ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
@@ -345,17 +345,16 @@ internal static class DriveBackup
 				using (buf)
 				{
 					Stream input = buf ?? (Stream)src;
-					var bin = input;
 					// Zip entry paths use forward slashes.
-					var za = zip.CreateEntry(entry.Replace('\\', '/'), CompressionLevel.Optimal);
-					try { za.LastWriteTime = fi.LastWriteTime; } catch (ArgumentOutOfRangeException) { }   // the zip format's range doesn't cover every date
-					using var s = za.Open();
+					var zipEntry = zip.CreateEntry(entry.Replace('\\', '/'), CompressionLevel.Optimal);
+					try { zipEntry.LastWriteTime = fi.LastWriteTime; } catch (ArgumentOutOfRangeException) { }   // the zip format's range doesn't cover every date
+					using var s = zipEntry.Open();
 					while (true)
 					{
 						int n;
 						// A streamed file that fails mid-read already has an entry, so the whole
 						// backup is aborted, with the file's path in the message.
-						try { n = bin.Read(buffer, 0, buffer.Length); }
+						try { n = input.Read(buffer, 0, buffer.Length); }
 						catch (IOException ex) { throw new IOException("Couldn't read " + entry + ": " + ex.Message, ex); }
 						if (n == 0) break;
 						stop.ThrowIfCancellationRequested();
@@ -398,9 +397,9 @@ internal static class DriveBackup
 			// -mx=5 is normal compression, -mmt uses every core, -bsp1 sends the
 			// percentage to the output stream.  With a password, -p asks for it on
 			// the input stream and -mhe encrypts the file names too.
-			foreach (var a in new[] { "a", "-t7z", "-mx=5", "-mmt=on", "-bsp1", "-bso0", "-bse2", "-ssw", "-scsUTF-8",
+			foreach (var arg in new[] { "a", "-t7z", "-mx=5", "-mmt=on", "-bsp1", "-bso0", "-bse2", "-ssw", "-scsUTF-8",
 					 "-sccUTF-8", "-y", part, "@" + listFile })
-				psi.ArgumentList.Add(a);
+				psi.ArgumentList.Add(arg);
 			if (!string.IsNullOrEmpty(password))
 			{
 				// Inserting at 1 and 2 places the switches straight after the "a" command, ahead

@@ -98,11 +98,10 @@ internal sealed class DriveBackupForm : ThemedForm {
         int gap = S(28);
         int optionsW = S(430);
         int width = margin + listW + gap + optionsW + margin;
-        int wide = margin + listW + gap; // where the options column starts
+        int optionsX = margin + listW + gap; // where the options column starts
 
         Controls.Add(new ThemedLabel("Back up this drive", LabelKind.Title) { Location = new Point(margin, S(18)) });
-        var drive = new ThemedLabel(_root.TrimEnd('\\') + "  ·  " + _label, LabelKind.Muted) { Location = new Point(margin, S(48)) };
-        Controls.Add(drive);
+        Controls.Add(new ThemedLabel(_root.TrimEnd('\\') + "  ·  " + _label, LabelKind.Muted) { Location = new Point(margin, S(48)) });
 
         int listTop = S(84);
         Controls.Add(new ThemedLabel("What to back up", LabelKind.Eyebrow) { Location = new Point(margin + S(2), listTop) });
@@ -110,7 +109,7 @@ internal sealed class DriveBackupForm : ThemedForm {
         _list.CheckedChanged += (_, _) => UpdateTicked();
         Controls.Add(_list);
 
-        var card = new CardLayout(this, wide, listTop, optionsW);
+        var card = new CardLayout(this, optionsX, listTop, optionsW);
 
         card.Card("Where to save it");
         _changeFolder.Width = S(92);
@@ -347,11 +346,11 @@ internal sealed class DriveBackupForm : ThemedForm {
 
         try {
             // The temp folder is what's used when keeping a copy on this PC is ticked off.
-            string? bit = Path.GetPathRoot(Path.GetFullPath(_onPc.Checked ? FolderPath : Path.GetTempPath()));
+            string? pcDrive = Path.GetPathRoot(Path.GetFullPath(_onPc.Checked ? FolderPath : Path.GetTempPath()));
             // A free space value that can't be read is ignored, so that drive adds no warning.
-            if (!string.IsNullOrEmpty(bit)) {
-                long free = new DriveInfo(bit).AvailableFreeSpace;
-                if (free < need) problems.Add($"This PC's drive {bit.TrimEnd('\\')} has {DriveBackup.Size(free)} free"
+            if (!string.IsNullOrEmpty(pcDrive)) {
+                long free = new DriveInfo(pcDrive).AvailableFreeSpace;
+                if (free < need) problems.Add($"This PC's drive {pcDrive.TrimEnd('\\')} has {DriveBackup.Size(free)} free"
                     + (_onPc.Checked ? "." : " (the file is made there first, then sent and deleted)."));
             }
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }

@@ -404,14 +404,14 @@ public static class Store
             var changed = wrote != _diskFingerprint;
 
             // A backup only when the last good copy isn't already backed up.
-            var unchanged = _diskFingerprint != null && _diskFingerprint == _backedUpFingerprint;
+            var alreadyBackedUp = _diskFingerprint != null && _diskFingerprint == _backedUpFingerprint;
             // Negative settings count as zero minutes, so the gap never blocks a backup.
-            var keep = Math.Max(0, Settings.MinutesBetweenBackups);
+            var gapMinutes = Math.Max(0, Settings.MinutesBetweenBackups);
             // WhenThingsChange backs up only when the disk copy isn't already backed up and the
             // gap has passed; Hourly, Daily and Weekly use the schedule check.
             var due = Settings.BackupSchedule switch
             {
-                BackupSchedule.WhenThingsChange => !unchanged && DateTime.Now - _lastBackup >= TimeSpan.FromMinutes(keep),
+                BackupSchedule.WhenThingsChange => !alreadyBackedUp && DateTime.Now - _lastBackup >= TimeSpan.FromMinutes(gapMinutes),
                 _ => IsScheduledBackupDue(DateTime.Now)
             };
             // No backup when the file is missing or known damaged, since there are no good bytes
@@ -522,13 +522,13 @@ public static class Store
             if (_lastBackup > latest) latest = _lastBackup;
             // Hourly and Weekly measure elapsed time; Daily only needs a new calendar day, so a
             // backup at 23:50 makes one due at 00:10.
-            var taken = period switch
+            var due = period switch
             {
                 BackupSchedule.Hourly => now - latest >= TimeSpan.FromHours(1),
                 BackupSchedule.Daily => latest.Date < now.Date,
                 _ => now - latest >= TimeSpan.FromDays(7)
             };
-            if (!taken) return false;
+            if (!due) return false;
         }
         try
         {
