@@ -134,8 +134,7 @@ sealed class TrayApp : ApplicationContext
 
         // Saves only when RememberThisPc reports a change, or on the first run, so that the new
         // file is written.
-        bool remembered = Launcher.RememberThisPc();
-        if (remembered || firstRun) Store.Save();
+        if (Launcher.RememberThisPc() || firstRun) Store.Save();
 
         // The panel opens on the first run, when the setting asks for it, or after any load other
         // than a clean one. Recovery messages then have the panel as their owner.
@@ -167,8 +166,8 @@ sealed class TrayApp : ApplicationContext
 
         // An offer remembered from an earlier run is restored unless that version was skipped, so
         // the menu shows it before the first check.
-        if (Updater.RememberedOffer() is { } remembered2 && !Updater.IsSkipped(remembered2))
-            _offer = remembered2;
+        if (Updater.RememberedOffer() is { } rememberedOffer && !Updater.IsSkipped(rememberedOffer))
+            _offer = rememberedOffer;
         _updateTimer.Tick += (_, _) => { _updateTimer.Interval = 3_600_000; AutoCheckForUpdates(); };
         _updateTimer.Start();
         _backupTimer.Tick += (_, _) => { _backupTimer.Interval = 300_000; Store.RunScheduledBackup(DateTime.Now); };
@@ -301,18 +300,18 @@ sealed class TrayApp : ApplicationContext
         if (added == 0) _trayMenu.Items.Add(new ToolStripMenuItem("No items yet") { Enabled = false });
 
         _trayMenu.Items.Add(new ToolStripSeparator());
-        var big = MenuIconSize;
+        var iconSize = MenuIconSize;
         if (_offer is { } offer)
             _trayMenu.Items.Add(Menus.Item($"Update available ({offer.Version})…", () => ShowUpdateWindow(offer),
-                true, null, true, image: Glyphs.Get(Glyph.Update, big, true)));
-        _trayMenu.Items.Add(Menus.Item("Show panel", _panel.ShowPanel, true, null, _offer is null, image: Glyphs.Get(Glyph.Panel, big)));
-        _trayMenu.Items.Add(Menus.Item("Settings…", ShowSettings, image: Glyphs.Get(Glyph.Settings, big)));
-        _trayMenu.Items.Add(Menus.Item("Check for updates…", () => CheckForUpdatesNow(DialogOwner), image: Glyphs.Get(Glyph.Update, big)));
+                true, null, true, image: Glyphs.Get(Glyph.Update, iconSize, true)));
+        _trayMenu.Items.Add(Menus.Item("Show panel", _panel.ShowPanel, true, null, _offer is null, image: Glyphs.Get(Glyph.Panel, iconSize)));
+        _trayMenu.Items.Add(Menus.Item("Settings…", ShowSettings, image: Glyphs.Get(Glyph.Settings, iconSize)));
+        _trayMenu.Items.Add(Menus.Item("Check for updates…", () => CheckForUpdatesNow(DialogOwner), image: Glyphs.Get(Glyph.Update, iconSize)));
         // Checked again on every build, so the eject item only appears while the program's drive
         // can be ejected.
         if (EjectDrive is { } drive)
-            _trayMenu.Items.Add(Menus.Item($"Eject drive ({drive})", () => Eject(DialogOwner), image: Glyphs.Get(Glyph.Eject, big)));
-        _trayMenu.Items.Add(Menus.Item("Exit", Exit, image: Glyphs.Get(Glyph.Exit, big)));
+            _trayMenu.Items.Add(Menus.Item($"Eject drive ({drive})", () => Eject(DialogOwner), image: Glyphs.Get(Glyph.Eject, iconSize)));
+        _trayMenu.Items.Add(Menus.Item("Exit", Exit, image: Glyphs.Get(Glyph.Exit, iconSize)));
     }
 
     /// <summary>The size of the menu pictures, which follows the large icons setting.</summary>
@@ -359,16 +358,14 @@ sealed class TrayApp : ApplicationContext
             {
                 // A program that can't be found gets no icon and is marked as missing.
                 string path = Launcher.Resolve(item.Path);
-                // A path that no longer exists gets no image and is tagged "missing".
                 bool withIcon = IconCache.Exists(path);
                 var menuItem = new ToolStripMenuItem(item.DisplayName, withIcon ? IconCache.Get(path, Store.Settings.LargeIcons) : null)
                 { Tag = withIcon ? null : "missing", ToolTipText = item.Description };
-                LaunchItem captured = item;
                 menuItem.Click += (_, _) =>
                 {
                     // Holding Ctrl while clicking passes admin=true to Launcher.Run.
                     bool admin = Control.ModifierKeys.HasFlag(Keys.Control);
-                    Launcher.Run(captured, admin, DialogOwner);
+                    Launcher.Run(item, admin, DialogOwner);
                 };
                 target.Add(menuItem);
             }
@@ -676,7 +673,7 @@ sealed class TrayApp : ApplicationContext
         ThemedDialog.Info(owner, "Import finished", $"Imported {count} items. PStart.xml itself was not changed.");
     }
 
-    /// <summary>Finds programs on the drive (FindApps.cs) and adds only the ones that are picked.</summary>
+    /// <summary>Finds programs on the drive (FindAppsForm.cs) and adds only the ones that are picked.</summary>
     public void FindApps(IWin32Window? owner)
     {
         (List<LaunchItem> Picked, bool InAGroup)? picked;
