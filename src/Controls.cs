@@ -154,16 +154,16 @@ internal sealed class ThemedButton : Button
             Gfx.Stroke(graphics, palette.Text, Ui.S(1.5f), RectangleF.Inflate(bounds, -1.5f, -1.5f), radius - 1f);
         }
 
-        var text = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis;
+        var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis;
 
         // A non-empty Glyph replaces Text entirely and is drawn with the icon font.
         if (!string.IsNullOrEmpty(Glyph))
         {
-            TextRenderer.DrawText(graphics, Glyph, Theme.Icons(10.5f), ClientRectangle, fg, text);
+            TextRenderer.DrawText(graphics, Glyph, Theme.Icons(10.5f), ClientRectangle, fg, flags);
         }
         else
         {
-            TextRenderer.DrawText(graphics, Text, Font, ClientRectangle, fg, text);
+            TextRenderer.DrawText(graphics, Text, Font, ClientRectangle, fg, flags);
         }
     }
 }

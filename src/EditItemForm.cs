@@ -327,7 +327,7 @@ internal sealed class EditItemForm : ThemedForm
 
     private void SaveAndClose()
     {
-        // Which PCs it's limited to. Only meaningful in "Per PC changes" mode; an item ticked
+        // Which PCs it's limited to. Only meaningful while per-PC items are on; an item ticked
         // on every PC (or saved with nothing recorded) shows everywhere, as it always did.
         List<string>? onlyOn = null;
         // Uses the same test the constructor used to build the PC list, and it also needs at least

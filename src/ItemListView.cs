@@ -355,9 +355,9 @@ internal sealed class ItemListView : Control
     private bool OnChevron(Row row, int x) =>
         x < Ui.S(6) + Ui.S(10) + row.Depth * Ui.S(18) + Ui.S(14);
 
-    private void Toggle(LaunchItem group)
+    private void Toggle(LaunchItem container)
     {
-        group.Collapsed = !group.Collapsed;
+        container.Collapsed = !container.Collapsed;
         Rebuild();
         // Collapsed is stored on the item itself, so listeners are told the list changed.
         ListChanged?.Invoke(this, EventArgs.Empty);
@@ -906,9 +906,9 @@ internal sealed class ItemListView : Control
         return spot;
     }
 
-    private static bool ContainsList(LaunchItem group, List<LaunchItem> list)
+    private static bool ContainsList(LaunchItem container, List<LaunchItem> list)
     {
-        foreach (var child in group.Children)
+        foreach (var child in container.Children)
             if (child.IsContainer && (ReferenceEquals(child.Children, list) || ContainsList(child, list))) return true;
         return false;
     }

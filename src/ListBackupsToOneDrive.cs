@@ -71,7 +71,7 @@ internal static class ListBackupsToOneDrive
                 {
                     try
                     {
-                        // The name of the file just uploaded is passed as preserveName.
+                        // The name of the file just uploaded is passed as justMade.
                         await OneDrive.Prune(Store.IsAutomaticBackup, Store.BackupSortKey, keep, stop.Token, justMade: Path.GetFileName(backup));
                     }
                     catch (Exception)

@@ -60,6 +60,4 @@ static partial class Native
         try { using var icon = Icon.FromHandle(info.hIcon); return icon.ToBitmap(); }
         finally { DestroyIcon(info.hIcon); }
     }
-
-    // DriveEject's calls
 }

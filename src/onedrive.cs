@@ -363,9 +363,9 @@ internal static class OneDrive
             // buffer is full, whichever comes first.
             while (length < buffer.Length)
             {
-                int read_ = await stream.ReadAsync(buffer.AsMemory(length), read.Token);
-                if (read_ == 0) break;
-                length += read_;
+                int n = await stream.ReadAsync(buffer.AsMemory(length), read.Token);
+                if (n == 0) break;
+                length += n;
                 if (Encoding.ASCII.GetString(buffer, 0, length).Contains("\r\n\r\n")) break;
             }
         }
