@@ -5,7 +5,7 @@ On --port (plain http, 127.0.0.1):
   /oauth2/v2.0/authorize   sends the browser back to the localhost redirect_uri with a one-time code and the state
   /oauth2/v2.0/token       swaps the code for tokens once its PKCE verifier hashes (S256) to the challenge, and a
                            refresh token for new ones; anything else is invalid_grant
-  /v1.0/me/drive...        the Graph calls of src/onedrive.cs on the app folder (approot, its children, an item
+  /v1.0/me/drive...        the Graph calls of src/OneDrive.cs on the app folder (approot, its children, an item
                            by name, simple upload, createUploadSession, delete by id), bearer token required
 On a second, https port (a self-signed certificate for 127.0.0.1, since Orbit Launcher sends pieces to https only):
   /upload/<id>             the upload session: PUT pieces by Content-Range, GET how far it got, DELETE to cancel
