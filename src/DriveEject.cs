@@ -362,7 +362,7 @@ internal static class DriveEject
             // Access denied or a sharing violation: another program has the volume open.
             if (lockError != 0)
                 return new EjectResult(false, lockError is 5 or 32, "lock (error " + lockError + ")", new Win32Exception(lockError).Message);
-            foreach (var (step, code, input) in new[] { ("dismount", DismountVolume, (byte[]?)null),
+            foreach (var (step, code, input) in new[] { ("dismount", DismountVolume, null),
                 ("allow removal", MediaRemoval, new byte[1]), ("eject", EjectMedia, null) })
                 if (!Io(code, input))
                 {

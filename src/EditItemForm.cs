@@ -271,7 +271,7 @@ internal sealed class EditItemForm : ThemedForm
             return;
         }
         bool exists = Launcher.Exists(resolved);
-        _pathInfo.Kind = exists ? LabelKind.Good : LabelKind.Warn;
+        _pathInfo.Kind = exists ? LabelKind.Good : LabelKind.Warning;
         _pathInfo.Text = exists ? "Found: " + resolved : "Not found right now: " + resolved;
     }
 
